@@ -593,7 +593,9 @@ namespace TorleVex.ViewModels
                     {
                         throw new InvalidOperationException("Failed to parse VELTAVEX document: " + ex.Message, ex);
                     }
-                });
+                }, _cts.Token);
+                // A cancel during the parse ends here, before the workflow is built.
+                _cts.Token.ThrowIfCancellationRequested();
 
                 // build capture workflow (UI dispatcher)
                 HPACapture.Library.Workflow? captureWorkflow = null;

@@ -1,0 +1,8 @@
+namespace TorleVex.Services
+{
+	public sealed class HubWorkflowInfo
+	{
+		public int Id { get; set; }
+		public string Name { get; set; }
+	}
+}
