@@ -17,21 +17,13 @@ using DocumentFormat.OpenXml.Wordprocessing;
 
 namespace HPACapture.Library
 {
-    public class StepDto
-    {
-        public string Key { get; set; }
-        public string Content { get; set; }
-        public string ReviewText { get; set; }
-        public string ReviewColor { get; set; }
-    }
-
     public class ParsedWorkflow
     {
         public string Title { get; set; }
         public string Volume { get; set; }
         public string Version { get; set; }
-        public List<StepDto> Steps { get; } = new List<StepDto>();
-        public Dictionary<string, List<StepDto>> Functions { get; } = new Dictionary<string, List<StepDto>>();
+        public List<WorkflowStep> Steps { get; } = new List<WorkflowStep>();
+        public Dictionary<string, List<WorkflowStep>> Functions { get; } = new Dictionary<string, List<WorkflowStep>>();
     }
 
     public static class WorkflowParser
@@ -42,7 +34,7 @@ namespace HPACapture.Library
         public static ParsedWorkflow ParseWordToDtos(string path)
         {
             ParsedWorkflow result = new ParsedWorkflow();
-            List<StepDto> steps = result.Steps;
+            List<WorkflowStep> steps = result.Steps;
             using WordprocessingDocument doc = WordprocessingDocument.Open(path, false);
             Body body = doc.MainDocumentPart?.Document?.Body ?? throw new InvalidOperationException("The document has no body.");
             foreach (Paragraph p in body.Descendants<Paragraph>())
@@ -57,11 +49,11 @@ namespace HPACapture.Library
                 else if (text.StartsWith("Version:", StringComparison.OrdinalIgnoreCase))
                     result.Version = text.Substring(8).Trim();
                 else if (text.StartsWith(FunctionPrefix, StringComparison.OrdinalIgnoreCase))
-                    result.Functions[text.Substring(FunctionPrefix.Length).Trim()] = steps = new List<StepDto>();
+                    result.Functions[text.Substring(FunctionPrefix.Length).Trim()] = steps = new List<WorkflowStep>();
                 else if (step.Success)
                 {
                     List<Run> marked = p.Descendants<Run>().Where(r => r.RunProperties?.Highlight?.Val != null).ToList();
-                    steps.Add(new StepDto
+                    steps.Add(new WorkflowStep
                     {
                         Key = step.Groups[1].Value,
                         Content = step.Groups[2].Value,

@@ -114,13 +114,13 @@ namespace TorleVex.Tests
         {
             ParsedWorkflow parsed = WorkflowParser.ParseWordToDtos(docx);
             Workflow workflow = new Workflow { Name = Path.GetFileName(docx), Volume = parsed.Volume };
-            foreach (StepDto s in parsed.Steps)
+            foreach (WorkflowStep s in parsed.Steps)
                 Workflow.ParseWorkflowStep(s.Key, s.Content, s.ReviewText, s.ReviewColor, workflow);
             foreach (var kvp in parsed.Functions)
             {
                 Function func = Function.Create(workflow);
                 func.Name = kvp.Key;
-                foreach (StepDto s in kvp.Value)
+                foreach (WorkflowStep s in kvp.Value)
                     Workflow.ParseWorkflowStep(s.Key, s.Content, s.ReviewText, s.ReviewColor, func);
                 workflow.Functions.Add(func);
             }
