@@ -21,7 +21,7 @@ namespace TorleVex.Services
 			{
 				ServerCertificateCustomValidationCallback = (_, _, _, _) => true
 			};
-			_http = new HttpClient(handler) { BaseAddress = new Uri((options ?? new HubApiOptions()).BaseUrl) };
+			_http = new HttpClient(handler) { BaseAddress = new Uri(options.BaseUrl) };
 		}
 
 		public async Task<List<Dictionary<string, string>>> SelectAsync(string sql)

@@ -4,6 +4,7 @@
 // the same rule as the Capture library stand-in: the text's step and function lines make a
 // Workflow, which computes the index and tier.
 using System;
+using System.Text.RegularExpressions;
 using HPACapture.Library;
 
 namespace Capture.Complexity
@@ -17,7 +18,7 @@ namespace Capture.Complexity
             foreach (string raw in (documentText ?? string.Empty).Split('\n'))
             {
                 string line = raw.Trim();
-                System.Text.RegularExpressions.Match step = WorkflowParser.StepLine.Match(line);
+                Match step = WorkflowParser.StepLine.Match(line);
                 if (line.StartsWith(WorkflowParser.FunctionPrefix, StringComparison.OrdinalIgnoreCase))
                 {
                     Function function = Function.Create(workflow);
