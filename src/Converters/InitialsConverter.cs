@@ -16,6 +16,7 @@ namespace TorleVex.Converters
                          .Split(new[] { ' ', '.' }, StringSplitOptions.RemoveEmptyEntries)
                          .Where(t => t.Length > 0)
                          .ToArray();
+            if (parts.Length == 0) return "U";
 
             char c1 = char.ToUpperInvariant(parts[0][0]);
             char c2 = parts.Length > 1 ? char.ToUpperInvariant(parts[1][0]) : '\0';

@@ -311,7 +311,7 @@ namespace TorleVex.ViewModels
                         // rather than unreadable.
                         return false;
                     }
-                }, cts.Token).ConfigureAwait(false);
+                }, cts.Token).WaitAsync(cts.Token).ConfigureAwait(false);
 
                 if (looksValid)
                 {
@@ -397,6 +397,8 @@ namespace TorleVex.ViewModels
             try
             {
                 var workflows = await _hubService.GetWorkflowsForClientAsync(client.Id);
+                // A newer client was selected meanwhile; its own load fills the list.
+                if (!ReferenceEquals(client, SelectedClient)) return;
                 foreach (var wf in workflows) HubWorkflows.Add(wf);
                 SelectedHubWorkflow = HubWorkflows.Count > 0 ? HubWorkflows[0] : null;
             }
@@ -580,32 +582,30 @@ namespace TorleVex.ViewModels
             {
                 Mouse.OverrideCursor = Cursors.Wait;
 
+                // The path is captured here, so a file picked during the calculation does not
+                // change what is parsed and named in the results.
+                var selectedFile = SelectedFilePath;
                 // parse off UI thread
                 var parseResult = await Task.Run(() =>
                 {
                     try
                     {
-                        // SelectedFilePath is read on the worker thread at the moment this lambda
-                        // runs.
-                        return HPACapture.Library.WorkflowParser.ParseWordToDtos(SelectedFilePath);
+                        return HPACapture.Library.WorkflowParser.ParseWordToDtos(selectedFile);
                     }
                     catch (Exception ex)
                     {
                         throw new InvalidOperationException("Failed to parse VELTAVEX document: " + ex.Message, ex);
                     }
-                }, _cts.Token);
-                // A cancel during the parse ends here, before the workflow is built.
-                _cts.Token.ThrowIfCancellationRequested();
+                }, _cts.Token).WaitAsync(_cts.Token);
+                // A cancel during the parse ends the wait here, before the workflow is built.
 
                 // build capture workflow (UI dispatcher)
                 HPACapture.Library.Workflow? captureWorkflow = null;
                 await Application.Current.Dispatcher.InvokeAsync(() =>
                 {
-                    captureWorkflow = new HPACapture.Library.Workflow
-                    {
-                        Name = parseResult.Title ?? captureWorkflow?.Name,
-                        Volume = parseResult.Volume ?? captureWorkflow?.Volume
-                    };
+                    captureWorkflow = new HPACapture.Library.Workflow();
+                    captureWorkflow.Name = parseResult.Title ?? captureWorkflow.Name;
+                    captureWorkflow.Volume = parseResult.Volume ?? captureWorkflow.Volume;
 
                     // version
                     if (parseResult.Version != null)
@@ -655,7 +655,7 @@ namespace TorleVex.ViewModels
 
                 // Build textual summary
                 var sb = new System.Text.StringBuilder();
-                sb.AppendLine($"File: {Path.GetFileName(SelectedFilePath)}");
+                sb.AppendLine($"File: {Path.GetFileName(selectedFile)}");
                 sb.AppendLine();
 
                 sb.AppendLine($"Overall complexity index: {captureWorkflow.ComplexityIndex}");
@@ -671,7 +671,7 @@ namespace TorleVex.ViewModels
                 try { sb.AppendLine($"Attachments: {captureWorkflow.Attachments?.Count ?? 0}"); } catch { }
 
                 // Remove old header metrics and rebuild dynamic metrics
-                PopulateResultMetrics(captureWorkflow, Path.GetFileName(SelectedFilePath));
+                PopulateResultMetrics(captureWorkflow, Path.GetFileName(selectedFile));
             }
             catch (OperationCanceledException)
             {

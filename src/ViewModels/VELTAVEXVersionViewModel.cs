@@ -244,6 +244,8 @@ namespace TorleVex.ViewModels
             try
             {
                 var workflows = await _hubService.GetWorkflowsForClientAsync(client.Id);
+                // A newer client was selected meanwhile; its own load fills the list.
+                if (client != SelectedClient) return;
                 foreach (var wf in workflows) HubWorkflows.Add(wf);
 
                 // Picking the first workflow starts its version load without awaiting it. That
@@ -291,6 +293,8 @@ namespace TorleVex.ViewModels
             {
                 // Use the HubService API
                 IReadOnlyList<HubDocumentInfo> docs = await _hubService.GetDocumentInfosForWorkflowAsync(wf.Id);
+                // A newer workflow was selected meanwhile; its own load fills the list.
+                if (wf != SelectedHubWorkflow) return;
 
                 if (docs == null || docs.Count == 0)
                 {
@@ -316,6 +320,7 @@ namespace TorleVex.ViewModels
                         VeltavexVersions.Add(d.Version);
                     }
 
+                    if (VeltavexVersions.Count == 0) VeltavexVersions.Add(EMPTY_LABEL);
                     SelectedVeltavexVersion = VeltavexVersions[0];
                 }
             }
