@@ -50,7 +50,6 @@ namespace TorleVex.Services
 					{
 						continue;
 					}
-					// TryGetValue
 					string idStr = null;
 					if (!r.TryGetValue("Id", out idStr))
 					{
@@ -61,7 +60,6 @@ namespace TorleVex.Services
 					{
 						continue;
 					}
-					// TryGetValue
 					string name = null;
 					r.TryGetValue("Name", out name);
 					result.Add(new HubClientInfo
@@ -91,7 +89,6 @@ namespace TorleVex.Services
 					{
 						continue;
 					}
-					// TryGetValue
 					string idStr = null;
 					if(!r.TryGetValue("Id", out idStr))
 					{
@@ -102,7 +99,6 @@ namespace TorleVex.Services
 					{
 						continue;
 					}
-					// TryGetValue
 					string name = null;
 					r.TryGetValue("Name", out name);
 					result.Add(new HubWorkflowInfo
@@ -137,28 +133,20 @@ namespace TorleVex.Services
 					{
 						continue;
 					}
-					// TryGetValue
 					string name = null;
 					r.TryGetValue("Name", out name);
-					// TryGetValue
 					string version = null;
 					r.TryGetValue("Version", out version);
-					// TryGetValue
 					string createdRaw = null;
 					r.TryGetValue("CreatedDate", out createdRaw);
-					// TryGetValue
 					string publishedRaw = null;
 					r.TryGetValue("IsPublished", out publishedRaw);
-					// TryGetValue
 					string comments = null;
 					r.TryGetValue("Comments", out comments);
-					// TryGetValue
 					string createdByRaw = null;
 					r.TryGetValue("CreatedBy", out createdByRaw);
-					// TryGetValue
 					string publishedDateRaw = null;
 					r.TryGetValue("PublishedDate", out publishedDateRaw);
-					// TryGetValue
 					string publishedByRaw = null;
 					r.TryGetValue("PublishedBy", out publishedByRaw);
 
@@ -191,7 +179,7 @@ namespace TorleVex.Services
 						IsPublished = string.Equals(publishedRaw, "1", StringComparison.OrdinalIgnoreCase) || string.Equals(publishedRaw, "true", StringComparison.OrdinalIgnoreCase),
 						Comments = comments,
 						CreatedById = createdById,
-						PublishedDate = DateTime.TryParse(publishedDateRaw, out var pdt) ? pdt : (DateTime?)null,
+						PublishedDate = DateTime.TryParse(publishedDateRaw, out var pdt) ? pdt : null,
 						PublishedById = publishedById
 					};
 					result.Add(info);
@@ -229,7 +217,7 @@ namespace TorleVex.Services
 			for (Exception e = ex; e != null; e = e.InnerException)
 			{
 				string m = e.Message ?? string.Empty;
-				if (m.IndexOf("Cannot deserialize the current JSON object", System.StringComparison.OrdinalIgnoreCase) >= 0 && m.IndexOf("because the type requires a JSON array", System.StringComparison.OrdinalIgnoreCase) >= 0)
+				if (m.IndexOf("Cannot deserialize the current JSON object", StringComparison.OrdinalIgnoreCase) >= 0 && m.IndexOf("because the type requires a JSON array", StringComparison.OrdinalIgnoreCase) >= 0)
 				{
 					return true;
 				}
@@ -277,7 +265,6 @@ namespace TorleVex.Services
 						{
 							continue;
 						}
-						// TryGetValue
 						string idStr = null;
 						if(!r.TryGetValue("Id", out idStr))
 						{
@@ -288,7 +275,6 @@ namespace TorleVex.Services
 						{
 							continue;
 						}
-						// TryGetValue
 						string displayName = null;
 						r.TryGetValue("Name", out displayName);
 						result[id] = displayName ?? string.Empty;
@@ -322,8 +308,7 @@ namespace TorleVex.Services
 
 			using(IAmazonS3 s3 = CreateS3Client())
 			{
-				TransferUtility transfer;
-				transfer = new TransferUtility(s3);
+				TransferUtility transfer = new TransferUtility(s3);
 				try
 				{
 					await transfer.DownloadAsync(destinationPath, _storage.BucketName, key).ConfigureAwait(false);
@@ -342,7 +327,6 @@ namespace TorleVex.Services
 
 				List<Dictionary<string, string>> rows = await api.SelectAsync(sql).ConfigureAwait(false);
 				string v;
-				// TryGetValue
 				if (rows != null && rows.Count > 0 && rows[0].TryGetValue("Version", out v) && !string.IsNullOrWhiteSpace(v))
 				{
 					return v;
@@ -386,11 +370,11 @@ namespace TorleVex.Services
 		{
 			if(workflow == null)
 			{
-				throw new System.ArgumentNullException("workflow");
+				throw new ArgumentNullException("workflow");
 			}
 			if(workflow.HubId <= 0)
 			{
-				throw new System.InvalidOperationException("Workflow.HubId must be set before publishing.");
+				throw new InvalidOperationException("Workflow.HubId must be set before publishing.");
 			}
 
 			await UploadWorkflowArtifactsAsync(workflow, includeVersions, sourceDocxPath).ConfigureAwait(false);
@@ -404,12 +388,12 @@ namespace TorleVex.Services
 		{
 			if(workflow == null)
 			{
-				throw new System.ArgumentNullException("workflow");
+				throw new ArgumentNullException("workflow");
 			}
 			// Require a real .docx from the app's versions list
-			if(string.IsNullOrWhiteSpace(sourceDocxPath) || !System.IO.File.Exists(sourceDocxPath))
+			if(string.IsNullOrWhiteSpace(sourceDocxPath) || !File.Exists(sourceDocxPath))
 			{
-				throw new System.InvalidOperationException("Source .docx file path was not provided or does not exist. Pass the originally selected .docx path to avoid Word automation.");
+				throw new InvalidOperationException("Source .docx file path was not provided or does not exist. Pass the originally selected .docx path to avoid Word automation.");
 			}
 
 			string userDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
@@ -447,7 +431,7 @@ namespace TorleVex.Services
 		{
 			if(workflow == null)
 			{
-				throw new System.ArgumentNullException("workflow");
+				throw new ArgumentNullException("workflow");
 			}
 
 			string safeName = SanitizeFileName(workflow.Name);
@@ -538,7 +522,7 @@ namespace TorleVex.Services
 		// otherwise falls back to SelectAsync(string).
 		private static async Task ExecuteSqlAsync(HubApiClient api, string sql)
 		{
-			MethodInfo execute = api.GetType().GetMethod("ExecuteAsync", new System.Type[] { typeof(string) });
+			MethodInfo execute = api.GetType().GetMethod("ExecuteAsync", new Type[] { typeof(string) });
 			if(execute != null)
 			{
 				Task t = (Task)execute.Invoke(api, new object[] { sql });
