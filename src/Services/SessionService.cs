@@ -3,7 +3,7 @@ using System.Windows.Threading;
 
 namespace TorleVex.Services
 {
-	public sealed class SessionService : System.IDisposable
+	public sealed class SessionService : IDisposable
 	{
 		private readonly DispatcherTimer _timer;
 

@@ -520,10 +520,10 @@ namespace TorleVex.ViewModels
                 // ========================================
 
                 // Hand the workflow to the hub service for publishing
-                var publishOtherThanVELTAVEX = false;
-                var idToBePublished = -1;
+                var includeVersions = false;
+                var userId = -1;
                 // Comments are trimmed, and null is sent as an empty string.
-                var publishOk = await _hubService.PublishWorkflowAsync(captureWorkflow!, PublishComments?.Trim() ?? string.Empty, idToBePublished, publishOtherThanVELTAVEX, selectedFile);
+                var publishOk = await _hubService.PublishWorkflowAsync(captureWorkflow!, PublishComments?.Trim() ?? string.Empty, userId, includeVersions, selectedFile);
 
                 // A false result is not treated as a failure. The message still reports completion
                 // and the dialog still closes.
@@ -654,7 +654,7 @@ namespace TorleVex.ViewModels
                 InvalidFileErrorMessage = null;
 
                 // Build textual summary
-                var sb = new System.Text.StringBuilder();
+                var sb = new StringBuilder();
                 sb.AppendLine($"File: {Path.GetFileName(selectedFile)}");
                 sb.AppendLine();
 

@@ -47,7 +47,7 @@ namespace TorleVex.ViewModels
         {
             // The password is read from the PasswordBox passed as the command parameter; any other
             // parameter, or none, gives an empty password.
-            string password = (parameter as System.Windows.Controls.PasswordBox)?.Password ?? string.Empty;
+            string password = (parameter as PasswordBox)?.Password ?? string.Empty;
 
             // The error from the previous attempt is cleared before the new call, so a failed
             // retry shows its message again.
