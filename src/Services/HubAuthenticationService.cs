@@ -24,7 +24,7 @@ namespace TorleVex.Services
 			{
 				string body = await api.PostAsync("auth/login", new { username, password }).ConfigureAwait(false);
 				AuthResult result = JsonConvert.DeserializeObject<AuthResult>(body);
-				CurrentUserId = result != null && result.Success ? result.UserId : (int?)null;
+				CurrentUserId = result != null && result.Success ? result.UserId : null;
 				return CurrentUserId.HasValue;
 			}
 		}
